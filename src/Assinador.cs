@@ -436,7 +436,7 @@ namespace RalteVik
             // before it is turned 90 degrees.
             PdfTemplate frm = PdfTemplate.CreateTemplate(stamper.Writer, h, w);
             ByteBuffer frmBuffer = frm.InternalBuffer;
-            Encoding iso88591 = Encoding.GetEncoding("UTF-8");
+            Encoding iso88591 = Encoding.GetEncoding("ISO-8859-1");
             // Copies the drawn content of layer 2 into the template as text bytes, then empties
             // layer 2 so only the rotated image remains in it.
             frmBuffer.Append(iso88591.GetBytes(n2.ToString()));
