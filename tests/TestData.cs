@@ -67,13 +67,12 @@ namespace RalteVik.Tests
         }
 
         public static X509Certificate2 WithKey((X509Certificate Certificate, AsymmetricKeyParameter Key) pair) =>
-            new X509Certificate2(Pfx(pair, "senha"), "senha", X509KeyStorageFlags.Exportable);
+            new X509Certificate2(Pfx(pair, "senha"), "senha");
 
         public static string Run(string program, string arguments)
         {
             var process = Process.Start(new ProcessStartInfo(program, arguments)
-                {UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true});
-            process.StandardInput.Close();
+                {UseShellExecute = false, RedirectStandardOutput = true});
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             Assert.Equal(0, process.ExitCode);
