@@ -65,9 +65,11 @@ namespace RalteVik
         /// <summary>
         /// Signs page 1 with a CAdES detached signature using SHA-256 and puts a visible stamp at
         /// one of twelve positions chosen by estampa. Any other value uses a fixed horizontal box
-        /// at the lower left.
+        /// at the lower left. The signature embeds certificateChain when given, else only the
+        /// signing certificate.
         /// </summary>
-        public static byte[] signPdf(X509Certificate2 certficate, byte[] pdfContent, string fieldname, int estampa)
+        public static byte[] signPdf(X509Certificate2 certficate, byte[] pdfContent, string fieldname, int estampa,
+            ICollection<X509Certificate> certificateChain = null)
         {
             // Lets the reader open PDFs whose owner password would otherwise block changes.
             PdfReader.unethicalreading = true;
@@ -208,9 +210,8 @@ namespace RalteVik
 
             //define container com a assinatura do certificado, utilizando parser para BouncyCastle
             X509CertificateParser cp = new X509CertificateParser();
-            // The chain holds only the signing certificate. The CA chain built in AssinaturaPaDES
-            // is not passed here.
-            X509Certificate[] chain = new[] {cp.ReadCertificate(certficate.RawData)};
+            // The chain from leaf to root built in AssinaturaPaDES, or only the signing certificate.
+            X509Certificate[] chain = certificateChain?.ToArray() ?? new[] {cp.ReadCertificate(certficate.RawData)};
 
             IExternalSignature signature = new X509Certificate2Signature(certficate, "SHA-256");
             MakeSignature.SignDetached(appearance, signature, chain, null, null, null, 0,
@@ -267,6 +268,7 @@ namespace RalteVik
                 store.Close();
                 throw new Exception("Operação cancelada pelo usuário");
             }
+            store.Close();
 
             //efetua a validação da Autoridade Certificadora ICP-Brasil
             if (CARequered != 0)
@@ -291,10 +293,9 @@ namespace RalteVik
                 var cn = ExtractDistinguishedNameAttribute(certificate.Subject, "CN");
                 if (cn != null)
                 {
-                    // Expects the CN to be in the form name:CPF. A CN with no ':' throws
-                    // IndexOutOfRangeException when indexing parts[1].
+                    // Expects the CN to be in the form name:CPF. A CN with no ':' does not match.
                     var parts = cn.Split(':');
-                    if (!parts[1].Trim().Equals(cpf.Trim()))
+                    if (parts.Length < 2 || !parts[1].Trim().Equals(cpf.Trim()))
                     {
                         throw new Exception(
                             "O CPF do certificado selecionado não corresponde ao CPF informado pela aplicação");
@@ -308,7 +309,7 @@ namespace RalteVik
 
             ICollection<X509Certificate2> caCertificates = new List<X509Certificate2>();
             // Fails with an exception when any issuer in the chain is missing from the CurrentUser
-            // stores, even though signPdf does not use the chain.
+            // stores.
             GetCaCertificates(certificate, ref caCertificates);
 
             //BouncyCastle Parser
@@ -318,7 +319,7 @@ namespace RalteVik
             var chain = new List<X509Certificate> {cp.ReadCertificate(certificate.RawData)}; //add now so it's first
             chain.AddRange(caCertificates.Select(caCert => cp.ReadCertificate(caCert.RawData)));
 
-            var assignedDoc = signPdf(certificate, pdfToSign,  certificate.GetSerialNumberString(),  estampa);
+            var assignedDoc = signPdf(certificate, pdfToSign,  certificate.GetSerialNumberString(),  estampa, chain);
 
           
 
@@ -329,7 +330,7 @@ namespace RalteVik
 
         /// <summary>
         /// Splits on ',' and '=' with no quote handling, so a value with a comma or an equals sign
-        /// is cut short. A part with no '=' throws. Attribute names are compared upper-cased, so
+        /// is cut short. A part with no '=' is skipped. Attribute names are compared upper-cased, so
         /// the attribute argument must be given in upper case. Returns null when not found.
         /// </summary>
         private static string ExtractDistinguishedNameAttribute(string distinguishedName, string attribute)
@@ -340,6 +341,10 @@ namespace RalteVik
             foreach (var part in dn.Split(','))
             {
                 var attr = part.Split('=');
+                if (attr.Length < 2)
+                {
+                    continue;
+                }
                 attrName = attr[0].Trim().ToUpper();
                 attrValue = attr[1].Trim();
                 if (attrName == attribute)

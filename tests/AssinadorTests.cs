@@ -42,7 +42,7 @@ namespace RalteVik.Tests
             var signed = Choose(TestStore.Leaf, true, "12345678900");
 
             var position = VerifySignature(signed, TestStore.Leaf.GetSerialNumberString(),
-                DotNetUtilities.FromX509Certificate(TestStore.Leaf));
+                DotNetUtilities.FromX509Certificate(TestStore.Leaf), 3);
             Assert.Equal(new float[] {1, 10, 10, 160, 30}, position);
         }
 

@@ -81,9 +81,10 @@ namespace RalteVik.Tests
 
         /// <summary>
         /// Checks that the field holds a CAdES detached SHA-256 signature that verifies over exactly
-        /// the /ByteRange bytes against the signer; returns the field's page and rectangle.
+        /// the /ByteRange bytes against the signer and embeds that many certificates; returns the
+        /// field's page and rectangle.
         /// </summary>
-        public static float[] VerifySignature(byte[] pdf, string field, X509Certificate signer)
+        public static float[] VerifySignature(byte[] pdf, string field, X509Certificate signer, int certificates = 1)
         {
             var fields = new LP.PdfReader(pdf).AcroFields;
             var dictionary = fields.GetSignatureDictionary(field);
@@ -97,6 +98,7 @@ namespace RalteVik.Tests
             Assert.Equal(NistObjectIdentifiers.IdSha256, signerInfo.DigestAlgorithmID.Algorithm);
             Assert.NotNull(signerInfo.SignedAttributes[PkcsObjectIdentifiers.IdAASigningCertificateV2]);
             Assert.True(signerInfo.Verify(signer));
+            Assert.Equal(certificates, cms.GetCertificates().EnumerateMatches(null).Count());
             return fields.GetFieldPositions(field);
         }
 
