@@ -25,9 +25,9 @@ namespace RalteVik
         {
             var certs = new X509Certificate2Collection();
 
-            foreach (var locationVal in (StoreName[]) Enum.GetValues(typeof (StoreName)))
+            foreach (var storeName in (StoreName[]) Enum.GetValues(typeof (StoreName)))
             {
-                var store = new X509Store(locationVal, StoreLocation.CurrentUser);
+                var store = new X509Store(storeName, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
                 certs.AddRange(store.Certificates.Find(findBy, value, false));
                 store.Close();
