@@ -97,7 +97,7 @@ namespace RalteVik
 
             float posX;
             float posY;
-            Rectangle signatureRectangle = new Rectangle(0, 0, 0, 0);
+            Rectangle signatureRectangle;
 
            switch (estampa)
            {
@@ -221,10 +221,7 @@ namespace RalteVik
             appearance.GetRangeStream();
             stamper.Close();
 
-            var assignedDoc = output.ToArray();
-
-
-            return assignedDoc;
+            return output.ToArray();
         }
 
         /// <summary>
@@ -319,13 +316,7 @@ namespace RalteVik
             var chain = new List<X509Certificate> {cp.ReadCertificate(certificate.RawData)}; //add now so it's first
             chain.AddRange(caCertificates.Select(caCert => cp.ReadCertificate(caCert.RawData)));
 
-            var assignedDoc = signPdf(certificate, pdfToSign,  certificate.GetSerialNumberString(),  estampa, chain);
-
-          
-
-            return assignedDoc;
-           
-           
+            return signPdf(certificate, pdfToSign,  certificate.GetSerialNumberString(),  estampa, chain);
         }
 
         /// <summary>
@@ -335,18 +326,15 @@ namespace RalteVik
         /// </summary>
         private static string ExtractDistinguishedNameAttribute(string distinguishedName, string attribute)
         {
-            string attrName;
-            string attrValue;
-            var dn = distinguishedName;
-            foreach (var part in dn.Split(','))
+            foreach (var part in distinguishedName.Split(','))
             {
                 var attr = part.Split('=');
                 if (attr.Length < 2)
                 {
                     continue;
                 }
-                attrName = attr[0].Trim().ToUpper();
-                attrValue = attr[1].Trim();
+                var attrName = attr[0].Trim().ToUpper();
+                var attrValue = attr[1].Trim();
                 if (attrName == attribute)
                 {
                     return attrValue;
