@@ -262,10 +262,12 @@ namespace RalteVik
             }
             catch (Exception)
             {
-                store.Close();
                 throw new Exception("Operação cancelada pelo usuário");
             }
-            store.Close();
+            finally
+            {
+                store.Close();
+            }
 
             //efetua a validação da Autoridade Certificadora ICP-Brasil
             if (CARequered != 0)
