@@ -211,7 +211,7 @@ namespace RalteVik
             //define container com a assinatura do certificado, utilizando parser para BouncyCastle
             X509CertificateParser cp = new X509CertificateParser();
             // The chain from leaf to root built in AssinaturaPaDES, or only the signing certificate.
-            X509Certificate[] chain = certificateChain?.ToArray() ?? new[] {cp.ReadCertificate(certficate.RawData)};
+            ICollection<X509Certificate> chain = certificateChain ?? new[] {cp.ReadCertificate(certficate.RawData)};
 
             IExternalSignature signature = new X509Certificate2Signature(certficate, "SHA-256");
             MakeSignature.SignDetached(appearance, signature, chain, null, null, null, 0,
